@@ -424,9 +424,9 @@ namespace raldaZa.Audio {
           try { return await list.GetFileAsync(en.Token); } catch {}
         }
         if (en.Metadata.StartsWith("folder:", StringComparison.Ordinal)) {
-          // Substring(7) strips "folder:". A single trailing backslash is forced, so
-          // "folder:C:\Music" matches "C:\Music\a.mp3" as "a.mp3" but not "C:\Music2\a.mp3".
-          string folder = en.Metadata.Substring(7).TrimEnd('\\') + "\\";
+          // Substring(7) strips "folder:". A single trailing separator is forced, so
+          // "folder:/Music" matches "/Music/a.mp3" as "a.mp3" but not "/Music2/a.mp3".
+          string folder = en.Metadata.Substring(7).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
           if (path.StartsWith(folder, StringComparison.OrdinalIgnoreCase)) {
             try {
               var parent = await list.GetFolderAsync(en.Token);

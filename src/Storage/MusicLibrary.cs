@@ -64,28 +64,28 @@ namespace raldaZa.Storage
         internal static async Task CheckPlaylistAsync(StorageFile file)
         {
             var root = await RequireRootAsync();
-            // Only files directly inside playlists pass: a file in playlists\sub or at the root
+            // Only files directly inside playlists pass: a file in playlists/sub or at the root
             // yields another directory name.
-            if (!string.Equals(System.IO.Path.GetDirectoryName(Relative(root.Path, file.Path).Replace('/', '\\')), "playlists", StringComparison.OrdinalIgnoreCase)) throw new System.IO.IOException("Hãy chọn file M3U trong thư mục playlists của thư viện nhạc.");
+            if (!string.Equals(System.IO.Path.GetDirectoryName(Relative(root.Path, file.Path).Replace('/', System.IO.Path.DirectorySeparatorChar)), "playlists", StringComparison.OrdinalIgnoreCase)) throw new System.IO.IOException("Hãy chọn file M3U trong thư mục playlists của thư viện nhạc.");
         }
     }
     internal static class LibraryPaths
     {
         internal static string Relative(string root, string path)
         {
-            // The trailing separator keeps a sibling such as C:\Music2\a.mp3 from matching the
-            // root C:\Music, since "C:\Music\" is not its prefix.
-            var fullRoot = System.IO.Path.GetFullPath(root).TrimEnd('\\') + "\\";
+            // The trailing separator keeps a sibling such as Music2/a.mp3 from matching the root
+            // Music, since "Music/" is not its prefix.
+            var fullRoot = System.IO.Path.GetFullPath(root).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
             var full = System.IO.Path.GetFullPath(path);
             if (!full.StartsWith(fullRoot, StringComparison.OrdinalIgnoreCase)) throw new System.IO.IOException("Bài hát phải nằm trong thư viện nhạc đã chọn.");
-            return full.Substring(fullRoot.Length).Replace('\\', '/');
+            return full.Substring(fullRoot.Length).Replace(System.IO.Path.DirectorySeparatorChar, '/');
         }
         internal static string Resolve(string root, string relative)
         {
             if (System.IO.Path.IsPathRooted(relative)) throw new System.IO.IOException("Đường dẫn thư viện không hợp lệ.");
             // Relative is called only for its check: a relative path with ".." that leaves the
             // root throws here.
-            var full = System.IO.Path.GetFullPath(System.IO.Path.Combine(root, relative.Replace('/', '\\'))); Relative(root, full); return full;
+            var full = System.IO.Path.GetFullPath(System.IO.Path.Combine(root, relative.Replace('/', System.IO.Path.DirectorySeparatorChar))); Relative(root, full); return full;
         }
     }
 }
