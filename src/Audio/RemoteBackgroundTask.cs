@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Windows.ApplicationModel.Background;
 using Windows.Data.Json;
 using Windows.Devices.Bluetooth.Background;
+using Windows.System.Threading;
 using raldaZa.Transport;
 
 namespace raldaZa.Audio
@@ -30,7 +31,12 @@ namespace raldaZa.Audio
                     string epoch = BluetoothServiceState.Epoch;
                     RfcommConnectionTriggerDetails details = (RfcommConnectionTriggerDetails)taskInstance.TriggerDetails;
                     BluetoothRemoteServer server = new BluetoothRemoteServer(details.Socket, request => ForwardAsync(request, epoch), BluetoothServiceState.ReadSnapshot);
-                    await server.RunAsync(cancellation.Token);
+                    // While connected, the snapshot is checked at the rate MusicPlaybackTask refreshes
+                    // it, and a changed one is sent as a "state" event.
+                    BluetoothServiceState.SetConnected(epoch, true);
+                    ThreadPoolTimer notifier = ThreadPoolTimer.CreatePeriodicTimer(_ => { var ignored = server.NotifyStateAsync(); }, TimeSpan.FromMilliseconds(250));
+                    try { await server.RunAsync(cancellation.Token); }
+                    finally { notifier.Cancel(); BluetoothServiceState.SetConnected(epoch, false); }
                     taskInstance.Canceled -= canceled;
                 }
             }

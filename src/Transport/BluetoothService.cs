@@ -93,10 +93,11 @@ namespace raldaZa.Transport
         {
             if (string.IsNullOrEmpty(path)) return false;
             // An exclusive open that succeeds means no other handle holds the file. Win32 codes 32
-            // and 33 are sharing and lock violations, meaning another handle holds it. Any other
-            // failure, including a missing file, counts as not alive.
+            // and 33 are sharing and lock violations, and on Linux code 11 (EWOULDBLOCK) is the held
+            // lock, each meaning another handle holds it. Any other failure, including a missing
+            // file, counts as not alive.
             try { using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) return false; }
-            catch (IOException ex) { int code = ex.HResult & 0xffff; return code == 32 || code == 33; }
+            catch (IOException ex) { int code = ex.HResult & 0xffff; return code == 32 || code == 33 || code == 11; }
             catch { return false; }
         }
         public void Dispose() { if (stream != null) { stream.Dispose(); stream = null; } }
