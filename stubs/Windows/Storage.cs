@@ -58,7 +58,7 @@ namespace Windows.Storage
         internal ApplicationDataContainerSettings(string file)
         {
             this.file = file;
-            values = File.Exists(file) ? JsonObject.Parse(File.ReadAllText(file)) : new JsonObject();
+            values = Load(file);
         }
 
         public object this[string key]
@@ -105,6 +105,8 @@ namespace Windows.Storage
                 return true;
             }
         }
+
+        internal static JsonObject Load(string file) => File.Exists(file) ? JsonObject.Parse(File.ReadAllText(file)) : new JsonObject();
 
         internal static void Save(string file, JsonObject content)
         {
@@ -267,7 +269,7 @@ namespace Windows.Storage.AccessCache
         internal StorageItemAccessList(string file)
         {
             this.file = file;
-            items = File.Exists(file) ? JsonObject.Parse(File.ReadAllText(file)) : new JsonObject();
+            items = ApplicationDataContainerSettings.Load(file);
         }
 
         public IReadOnlyList<AccessListEntry> Entries

@@ -29,6 +29,9 @@ public class PlaybackTaskTests
         Assert.Equal((1, 3, "t1"), (h.Is<int>("index"), h.Is<int>("count"), h.Is<string>("title")));
         Assert.Equal("", await h.Queue(-1));
         Assert.Equal((-1, 0, false), (h.Is<int>("index"), h.Is<int>("count"), h.Is<bool>("hasTrack")));
+        File.WriteAllBytes(h.Track(3), new byte[100]);
+        Assert.Equal("", await h.Queue(0, 3));
+        await h.Until(state => ((string)state["error"]).StartsWith("Không phát được MP3: "));
     }
 
     [Fact]
