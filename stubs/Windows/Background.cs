@@ -3,7 +3,7 @@
 
 namespace Windows.ApplicationModel.Background
 {
-    public enum BackgroundTaskCancellationReason { Abort, Terminating }
+    public enum BackgroundTaskCancellationReason { Abort }
 
     public delegate void BackgroundTaskCanceledEventHandler(IBackgroundTaskInstance sender, BackgroundTaskCancellationReason reason);
 

@@ -8,8 +8,8 @@ using Windows.Storage.Streams;
 namespace Windows.Storage
 {
     public enum CreationCollisionOption { ReplaceExisting, FailIfExists, OpenIfExists }
-    public enum NameCollisionOption { ReplaceExisting, FailIfExists }
-    public enum FileAccessMode { Read, ReadWrite }
+    public enum NameCollisionOption { ReplaceExisting }
+    public enum FileAccessMode { Read }
 
     public sealed class ApplicationData
     {
@@ -160,7 +160,6 @@ namespace Windows.Storage
         public async Task<StorageFolder> CreateFolderAsync(string name, CreationCollisionOption option)
         {
             string path = Child(name);
-            if (Directory.Exists(path) && option == CreationCollisionOption.FailIfExists) throw new IOException("A folder already exists at " + path + ".");
             Directory.CreateDirectory(path);
             return new StorageFolder(path);
         }
@@ -192,9 +191,7 @@ namespace Windows.Storage
 
         public async Task<IRandomAccessStream> OpenAsync(FileAccessMode mode)
         {
-            return new NetStream(mode == FileAccessMode.Read
-                ? new FileStream(Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)
-                : new FileStream(Path, FileMode.OpenOrCreate, FileAccess.ReadWrite));
+            return new NetStream(new FileStream(Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
         }
 
         /// <summary>Writes go to a temporary file that CommitAsync moves over this one.</summary>
@@ -206,7 +203,7 @@ namespace Windows.Storage
         public async Task RenameAsync(string desiredName, NameCollisionOption option)
         {
             string target = IOPath.Combine(IOPath.GetDirectoryName(Path), desiredName);
-            File.Move(Path, target, option == NameCollisionOption.ReplaceExisting);
+            File.Move(Path, target, true);
             Path = target;
         }
 
