@@ -79,9 +79,9 @@ namespace raldaZa.Audio
                             }
                             catch
                             {
-                                // A failed command is reported to the client and the connection
-                                // stays open.
-                                response = Failure("", "server_error", "Player temporarily unavailable; connection remains open.");
+                                // A failed command is reported to the client under its request's
+                                // id, and the connection stays open.
+                                response = Failure(request.GetNamedString("id", ""), "server_error", "Player temporarily unavailable; connection remains open.");
                             }
                             if (!closed) await SendAsync(response.Stringify());
                         }

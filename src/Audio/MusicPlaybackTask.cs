@@ -682,6 +682,9 @@ namespace raldaZa.Audio {
         ResetShuffleOrder();
         if (index >= 0) await OpenAsync(index, false);
       } catch (Exception) {
+        // Until the index is set the queue is half-built: it and its binding are dropped, so no
+        // later save writes the truncated list over the stored queue or the playlist file.
+        if (index < 0) { tracks.Clear(); Unbind(); }
         error = "Không khôi phục được danh sách đang phát. Hãy kiểm tra file hoặc mở lại playlist.";
       } finally {
         restoring = false;
@@ -823,9 +826,16 @@ namespace raldaZa.Audio {
           if (canceled) return;
           if (!file.Name.EndsWith(".request", StringComparison.Ordinal)) continue;
           string json = await FileIO.ReadTextAsync(file);
-          JsonObject envelope = JsonObject.Parse(json);
-          JsonObject response = await HandleRemoteAsync(
-            envelope.GetNamedObject("request"), envelope.GetNamedString("epoch"));
+          JsonObject response;
+          try {
+            JsonObject envelope = JsonObject.Parse(json);
+            response = await HandleRemoteAsync(
+              envelope.GetNamedObject("request"), envelope.GetNamedString("epoch"));
+          } catch {
+            // A malformed envelope is answered and deleted like any other, so it cannot block the
+            // requests behind it.
+            response = BluetoothRemoteServer.Failure("", "invalid_request", "Invalid remote request.");
+          }
           string stem = file.Name.Substring(0, file.Name.Length - ".request".Length);
           // The reply is written under a temporary name and then renamed, so a reader polling for
           // ".reply" never sees a half-written file.

@@ -86,4 +86,25 @@ public class BluetoothRemoteTests
         await host.StopAsync();
         Assert.False(BluetoothServiceState.OwnerAlive);
     }
+
+    [Fact]
+    public async Task Server_ReportsAFailedCommandUnderItsId()
+    {
+        var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        using var client = new TcpClient();
+        await client.ConnectAsync("127.0.0.1", ((System.Net.IPEndPoint)listener.LocalEndpoint).Port);
+        var socket = new Windows.Networking.Sockets.StreamSocket(await listener.AcceptSocketAsync());
+        var server = new raldaZa.Audio.BluetoothRemoteServer(socket, request => throw new IOException("down"), () => new JsonObject());
+        using var cancellation = new CancellationTokenSource();
+        var running = server.RunAsync(cancellation.Token);
+        var reader = new StreamReader(client.GetStream());
+        await reader.ReadLineAsync();
+        client.GetStream().Write(System.Text.Encoding.UTF8.GetBytes("{\"v\":1,\"id\":\"a\",\"command\":\"play\"}\n"));
+        var reply = JsonObject.Parse(await reader.ReadLineAsync());
+        Assert.Equal(("a", "server_error"), (reply.GetNamedString("id"), reply.GetNamedString("error")));
+        cancellation.Cancel();
+        await running;
+        listener.Stop();
+    }
 }

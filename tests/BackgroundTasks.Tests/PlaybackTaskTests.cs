@@ -39,8 +39,8 @@ public class PlaybackTaskTests
     {
         using var h = await Harness.Started(100, 100);
         await h.Queue(0, new { repeatOne = true }, 0, 1);
-        await h.Send("pause"); Assert.False(h.Is<bool>("playing"));
-        await h.Send("play"); Assert.True(h.Is<bool>("playing"));
+        await h.Send("pause"); await h.Until(state => !(bool)state["playing"]);
+        await h.Send("play"); await h.Until(state => (bool)state["playing"]);
         await h.Send("previous"); Assert.Equal("t0", h.Is<string>("title"));
         await h.Send("next"); await h.Send("next");
         Assert.Equal((1, false), (h.Is<int>("index"), h.Is<bool>("ended")));
@@ -137,6 +137,13 @@ public class PlaybackTaskTests
         ApplicationData.Current.LocalSettings.Values["activeNowPlayingPlaylist"] = "{\"relative\":\"playlists/mix.m3u\",\"index\":1}";
         await h.Restart();
         Assert.Equal((1, 2, "t0", "mix.m3u"), (h.Is<int>("index"), h.Is<int>("count"), h.Is<string>("title"), h.Is<string>("playlistName")));
+
+        // A track outside the library fails the restore partway: nothing half-built stays bound.
+        File.WriteAllText(h.PlaylistPath("mix.m3u"), "../t0.mp3\n../../outside.mp3\n../t1.mp3\n");
+        ApplicationData.Current.LocalSettings.Values["activeNowPlayingPlaylist"] = "{\"relative\":\"playlists/mix.m3u\"}";
+        await h.Restart();
+        await h.Until(state => (string)state["error"] == "Không khôi phục được danh sách đang phát. Hãy kiểm tra file hoặc mở lại playlist.");
+        Assert.Equal((0, ""), (h.Is<int>("count"), h.Is<string>("playlistName")));
     }
 
     [Fact]
