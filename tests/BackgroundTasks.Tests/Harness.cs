@@ -44,7 +44,8 @@ internal sealed class Harness : IDisposable
     {
         State = null;
         instance = TaskHost.Program.StartPlayback();
-        await Until(state => true);
+        // Commands wait for the restore, so the state before this ack is the restored one.
+        await Snapshot();
     }
 
     internal async Task Restart() { Stop(); await Start(); }
