@@ -50,7 +50,7 @@ public class BluetoothRemoteTests
             await h.Send("volume", new { value = 0.2 });
             while ((await remote.Read("state")).GetNamedObject("state").GetNamedNumber("volume") != 20) { }
         }
-        for (int i = 0; i < 250 && BluetoothServiceState.Connected; i++) await Task.Delay(20);
+        await h.Until(_ => !BluetoothServiceState.Connected);
         await h.Send("volume", new { value = 0.3 });
         await h.Until(state => !(bool)state["bluetoothConnected"]);
         await host.StopAsync();
