@@ -176,27 +176,27 @@ namespace raldaZa.Audio {
           case "filterQueue": {
             var scannedFile = await ApplicationData.Current.LocalFolder.GetFileAsync((string)args.Data["file"]);
             string json = await FileIO.ReadTextAsync(scannedFile);
-            JsonArray alive = JsonArray.Parse(json); await scannedFile.DeleteAsync();
+            JsonArray removedPaths = JsonArray.Parse(json); await scannedFile.DeleteAsync();
             var excluded = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (IJsonValue item in alive) excluded.Add(item.GetString());
+            foreach (IJsonValue item in removedPaths) excluded.Add(item.GetString());
             int currentIndex = index;
             JsonObject current = currentIndex >= 0 && currentIndex < tracks.Count ? tracks[currentIndex] : null;
             bool wasPlaying = player.CurrentState == MediaPlayerState.Playing;
             var filtered = tracks.Where(item => !excluded.Contains(item.GetNamedString("path", ""))).ToList();
             // If nothing was removed, the version and binding stay as they are.
             if (filtered.Count == tracks.Count) break;
-            // keep is true when the current track was among the removed paths; it then needs a
-            // replacement track rather than just a new index.
-            bool keep = current != null && !filtered.Contains(current);
+            // currentRemoved is true when the current track was among the removed paths; it then
+            // needs a replacement track rather than just a new index.
+            bool currentRemoved = current != null && !filtered.Contains(current);
             // Counts the tracks before the current one that survive, which is the slot the
             // following survivor moves into. Example: A B C D with C current and B, C removed
             // gives 1, so D (index 1 of A D) opens. If C was last, Math.Min falls back to the new
             // last track.
-            int removedBefore = currentIndex < 0 ? 0 : tracks.Take(currentIndex).Count(item => !excluded.Contains(item.GetNamedString("path", "")));
+            int keptBefore = currentIndex < 0 ? 0 : tracks.Take(currentIndex).Count(item => !excluded.Contains(item.GetNamedString("path", "")));
             Unbind();
             tracks.Clear();
             tracks.AddRange(filtered);
-            index = tracks.Count == 0 ? -1 : keep ? Math.Min(removedBefore, tracks.Count - 1) : tracks.IndexOf(current);
+            index = tracks.Count == 0 ? -1 : currentRemoved ? Math.Min(keptBefore, tracks.Count - 1) : tracks.IndexOf(current);
             queueVersion = Guid.NewGuid().ToString();
             ResetShuffleOrder();
             if (index < 0) {
@@ -204,7 +204,7 @@ namespace raldaZa.Audio {
               title = path = artist = album = "";
               ended = false;
               RememberSelection(tracks, index);
-            } else if (keep) await OpenAsync(index, wasPlaying);
+            } else if (currentRemoved) await OpenAsync(index, wasPlaying);
             else RememberSelection(tracks, index);
             break;
           }
