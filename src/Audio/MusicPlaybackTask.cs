@@ -545,20 +545,20 @@ namespace raldaZa.Audio {
       var rows = new JsonArray();
       foreach (JsonObject item in items) {
         // Clone before removing or rewriting metadata.
-        var database = JsonObject.Parse(item.Stringify());
+        var row = JsonObject.Parse(item.Stringify());
         Uri remote;
         if (Uri.TryCreate(item.GetNamedString("path"), UriKind.Absolute, out remote) &&
-          (remote.Scheme == "http" || remote.Scheme == "https")) { rows.Add(database); continue; }
+          (remote.Scheme == "http" || remote.Scheme == "https")) { rows.Add(row); continue; }
         try {
           // Library tracks are stored as paths relative to the library, with the absolute path and
           // token dropped. A path Relative rejects keeps its absolute path and token instead.
-          database["relativePath"] = JsonValue.CreateStringValue(MusicLibrary.Relative(libraryPath, item.GetNamedString("path")));
-          database.Remove("path");
-          database.Remove("token");
+          row["relativePath"] = JsonValue.CreateStringValue(MusicLibrary.Relative(libraryPath, item.GetNamedString("path")));
+          row.Remove("path");
+          row.Remove("token");
         } catch (IOException) {
-          database.Remove("relativePath");
+          row.Remove("relativePath");
         }
-        rows.Add(database);
+        rows.Add(row);
       }
       active["tracks"] = rows;
       using (var database = new QueueStateDatabase(DatabasePath)) database.Save(active.Stringify());
