@@ -127,10 +127,7 @@ namespace raldaZa.Transport
                     if (!BluetoothServiceState.Enabled || BluetoothServiceState.Epoch != epoch)
                         throw new IOException("Bluetooth server is off.");
                     StorageFile answer = await folder.TryGetItemAsync(id + ".reply") as StorageFile;
-                    if (answer != null) {
-                        JsonObject parsed = JsonObject.Parse(await FileIO.ReadTextAsync(answer));
-                        return parsed;
-                    }
+                    if (answer != null) return JsonObject.Parse(await FileIO.ReadTextAsync(answer));
                     await Task.Delay(100);
                 }
                 throw new TimeoutException("Player temporarily unavailable; Bluetooth remains enabled.");
